@@ -1,16 +1,26 @@
 using System;
 using System.Linq;
 using System.Reflection;
+using Xamarin.UITest.Shared.AssemblyAnalysis;
 
 namespace Xamarin.UITest.ConsoleApp
 {
-    public interface ITestChunker
-    {
-        string[] GetChunks(Assembly assembly);
-    }
-
     public class FixtureChunker : ITestChunker
     {
+        public string Name => "fixture";
+
+        /// <summary>
+        /// One chunk per fixture of each assembly, targeted as Namespace.Fixture.
+        /// </summary>
+        public TestChunk[] GetChunks(TestMethod[] testMethods)
+        {
+            return testMethods
+                .Select(t => new { t.TypeName, t.AssemblyFileName })
+                .Distinct()
+                .Select(t => new TestChunk(t.TypeName, t.AssemblyFileName))
+                .ToArray();
+        }
+
         public string[] GetChunks(Assembly assembly)
         {
             try

@@ -82,6 +82,8 @@ namespace Xamarin.UITest.ConsoleApp
 					"       <keypass>      - password for private key",
 					" --sign-info <file>              - Use Signing Info file for signing the test server",
 					" --priority                      - High priority test execution",
+					" --test-chunk                    - Send the tests as one chunk per test method.",
+					" --fixture-chunk                 - Send the tests as one chunk per fixture.",
 					string.Empty
 				);
 			}

@@ -1,0 +1,7 @@
+namespace Xamarin.UITest.Shared.Activation
+{
+    public interface ISimulatorChecker
+    {
+        bool IsSimulator();
+    }
+}
