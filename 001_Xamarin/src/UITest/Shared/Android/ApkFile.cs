@@ -61,6 +61,7 @@ namespace Xamarin.UITest.Shared.Android
         /// </summary>
         public void ExtractSigningInfo(string path)
         {
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path)));
             File.Delete(path);
             using (var apk = ZipFile.OpenRead(ApkPath))
             using (var signingInfo = ZipFile.Open(path, ZipArchiveMode.Create))
