@@ -52,14 +52,7 @@ namespace Xamarin.UITest.Shared.Android
             using (var signingInfo = ZipFile.OpenRead(signingInfoFile.FullName))
             using (var testServer = ZipFile.Open(path, ZipArchiveMode.Update))
             {
-                foreach (var entry in signingInfo.Entries)
-                {
-                    using (var source = entry.Open())
-                    using (var target = testServer.CreateEntry(entry.FullName).Open())
-                    {
-                        source.CopyTo(target);
-                    }
-                }
+                TestServerApk.CopyEntries(signingInfo.Entries, testServer);
             }
             return new TestServerApk(path, _executor);
         }

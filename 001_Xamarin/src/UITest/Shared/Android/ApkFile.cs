@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -66,13 +67,18 @@ namespace Xamarin.UITest.Shared.Android
             using (var apk = ZipFile.OpenRead(ApkPath))
             using (var signingInfo = ZipFile.Open(path, ZipArchiveMode.Create))
             {
-                foreach (var entry in apk.Entries.Where(e => e.FullName.StartsWith("META-INF/")))
+                CopyEntries(apk.Entries.Where(e => e.FullName.StartsWith("META-INF/")), signingInfo);
+            }
+        }
+
+        internal static void CopyEntries(IEnumerable<ZipArchiveEntry> entries, ZipArchive target)
+        {
+            foreach (var entry in entries)
+            {
+                using (var source = entry.Open())
+                using (var copy = target.CreateEntry(entry.FullName).Open())
                 {
-                    using (var source = entry.Open())
-                    using (var target = signingInfo.CreateEntry(entry.FullName).Open())
-                    {
-                        source.CopyTo(target);
-                    }
+                    source.CopyTo(copy);
                 }
             }
         }
