@@ -169,8 +169,8 @@ namespace Xamarin.UITest.Shared.AssemblyAnalysis
             {
                 return type.FullName.Replace ('/', '+');
             }
-            // A variant such as 1,Two gives a name like Ns.Fixture(1,Two).
-            return string.Format("{0}({1})", type, typeVariant);
+            // A variant such as 1,Two gives a name like Ns.Fixture(1,Two), or Ns.Outer+Fixture(1,Two) when nested.
+            return string.Format("{0}({1})", type.FullName.Replace ('/', '+'), typeVariant);
         }
 
         /// <summary>

@@ -54,7 +54,7 @@ namespace ConsoleApp.Tests
             var result = Cli.Run(NewIpaWorkspace(), $"submit app.ipa key --assembly-dir tests --endpoint {Cli.Endpoint} --fixture-chunk");
 
             Assert.That(result.ExitCode, Is.EqualTo((int)ExitCode.TestFailures));
-            StringAssert.Contains("Total scenarios: 8", result.Output);
+            StringAssert.Contains("Total scenarios: 9", result.Output);
             StringAssert.Contains("Failed: 2", result.Output);
             StringAssert.Contains("Test(s) failed", result.Error);
         }
@@ -93,7 +93,7 @@ namespace ConsoleApp.Tests
 
             Assert.That(result.ExitCode, Is.EqualTo(0), result.Output + result.Error);
             StringAssert.IsMatch("Start the test run on: http://127.0.0.1:\\d+/ci/runs/\\w+/launch", result.Output);
-            StringAssert.Contains("Total scenarios: 8", result.Output);
+            StringAssert.Contains("Total scenarios: 9", result.Output);
             StringAssert.Contains("##teamcity[progressStart 'Uploading tests to Xamarin Test Cloud']", result.Output);
             StringAssert.Contains("##teamcity[importData type='nunit' path='", result.Output);
             FileAssert.Exists(Path.Combine(folder, "nunit-report.xml"));

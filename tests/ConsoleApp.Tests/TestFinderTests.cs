@@ -20,7 +20,8 @@ namespace ConsoleApp.Tests
                 "SampleTests.LoginTests.SignsIn", "SampleTests.LoginTests.ShowsMenu", "SampleTests.LoginTests.SignsOut",
                 "SampleTests.LoginTests.OpensPage",
                 "SampleTests.LayoutTests(phone).Fits", "SampleTests.LayoutTests(phone).FailsOnSmallScreens",
-                "SampleTests.LayoutTests(tablet).Fits", "SampleTests.LayoutTests(tablet).FailsOnSmallScreens"
+                "SampleTests.LayoutTests(tablet).Fits", "SampleTests.LayoutTests(tablet).FailsOnSmallScreens",
+                "SampleTests.Screens+ThemeTests(dark).Shows"
             }));
             Assert.That(tests.Single(t => t.MethodName == "ShowsMenu").Categories, Is.EqualTo(new[] { "Smoke" }));
             Assert.That(tests.Single(t => t.MethodName == "SignsOut").IgnoreReason,
@@ -34,10 +35,11 @@ namespace ConsoleApp.Tests
             var result = new TestFinder(new DirectoryInfo(Cli.BinDirectory))
                 .GroupTests(new ITestChunker[] { new TestMethodChunker(), new FixtureChunker() }, new[] { Assembly });
 
-            Assert.That(result["method"]["SampleTests.dll"].Length, Is.EqualTo(8));
+            Assert.That(result["method"]["SampleTests.dll"].Length, Is.EqualTo(9));
             Assert.That(result["fixture"]["SampleTests.dll"].Select(c => c.TestTarget), Is.EquivalentTo(new[]
             {
-                "SampleTests.LoginTests", "SampleTests.LayoutTests(phone)", "SampleTests.LayoutTests(tablet)"
+                "SampleTests.LoginTests", "SampleTests.LayoutTests(phone)", "SampleTests.LayoutTests(tablet)",
+                "SampleTests.Screens+ThemeTests(dark)"
             }));
         }
     }

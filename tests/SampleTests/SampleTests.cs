@@ -29,4 +29,16 @@ namespace SampleTests
         [Test]
         public void FailsOnSmallScreens() { }
     }
+
+    public class Screens
+    {
+        [TestFixture("dark")]
+        public class ThemeTests
+        {
+            public ThemeTests(string theme) { }
+
+            [Test]
+            public void Shows() { }
+        }
+    }
 }
