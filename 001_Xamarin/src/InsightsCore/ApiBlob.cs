@@ -43,9 +43,8 @@ namespace Xamarin.InsightsCore
 
 		public override bool Equals (object obj)
 		{
-			// Equality is only hash equality, so different blobs with colliding hashes count as
-			// equal; obj must not be null.
-			return obj.GetHashCode () == GetHashCode ();
+			var other = obj as ApiBlob;
+			return other != null && other.Endpoint == Endpoint && other.ApiRevision == ApiRevision && other.DataString == DataString;
 		}
 
 		public override string ToString ()

@@ -64,6 +64,7 @@ namespace Xamarin.InsightsCore
 		public bool Update (string data, bool sync = false)
 		{
 			lock (lockObj) {
+				cache = data;
 				if (!DoNotHash) {
 					var newHash = ComputeHash (data);
 					// Unchanged data returns false and writes nothing, which also holds for the
@@ -72,7 +73,6 @@ namespace Xamarin.InsightsCore
 						return false;
 					hash = newHash;
 				}
-				cache = data;
 				if (sync)
 					FlushToDisk (fireEvent: false);
 				else
@@ -90,10 +90,10 @@ namespace Xamarin.InsightsCore
 				return;
 			flushQueued = true;
 			Utilities.Delay (1000).ContinueWith (task => {
-				FlushToDisk (fireEvent: true);
-				// Cleared after the write, so an Update during the write does not queue another
-				// flush and its value waits for the next one.
+				// Cleared before the write, so an Update during or after it, or after a failed
+				// write, queues a flush of its own.
 				flushQueued = false;
+				FlushToDisk (fireEvent: true);
 			});
 		}
 

@@ -325,9 +325,8 @@ namespace Xamarin.InsightsCore
 
 			// id is combined without checks, so a rooted or ".." id escapes the cache folder.
 			var file = Path.Combine (ConfigDirectory, id);
-			// OpenWrite does not truncate; writing shorter data leaves old trailing bytes in the
-			// file.
-			return File.OpenWrite (file);
+			// Create truncates, so shorter data leaves no old trailing bytes in the file.
+			return File.Create (file);
 		}
 
 		public string[] GetDirectoryListing ()
@@ -518,12 +517,10 @@ namespace Xamarin.InsightsCore
 			else
 			{
 				long totPhys = 0L;
-				var searcher = new System.Management.ManagementObjectSearcher ("SELECT MaxCapacity FROM Win32_PhysicalMemoryArray");
+				var searcher = new System.Management.ManagementObjectSearcher ("SELECT Capacity FROM Win32_PhysicalMemory");
 				foreach (System.Management.ManagementBaseObject item in searcher.Get()) {
-					// MaxCapacity is in kilobytes, so 16777216 gives 17179869184 bytes; the
-					// largest array wins rather than a sum.
-					var cap = Convert.ToInt64(item.Properties["MaxCapacity"].Value) * 1024L;
-					totPhys = totPhys < cap ? cap : totPhys;
+					// Capacity is in bytes, one installed module per item; their sum is the total.
+					totPhys += Convert.ToInt64(item.Properties["Capacity"].Value);
 				}
 				return totPhys;
 			}
