@@ -134,9 +134,9 @@ namespace Xamarin.UITest.ConsoleApp
 		/// </summary>
 		void PostData(AnonymousSubmitOptions options)
 		{
-			var appTest = new FileInfo (options.AppPath);
+			var app = new FileInfo (options.AppPath);
 
-			if (!appTest.Exists) {
+			if (!app.Exists) {
 				throw new ConsoleException (ExitCode.AppFileNotFound, string.Format ("Apk / ipa file doesn't exist: {0}", options.AppPath));
 			}
 
@@ -171,20 +171,20 @@ namespace Xamarin.UITest.ConsoleApp
 
 			// The Android branch runs only for a .apk extension, compared case-insensitively; an
 			// .ipa skips it and is uploaded unchanged.
-			if (string.Equals (appTest.Extension, ".apk", StringComparison.InvariantCultureIgnoreCase)) 
+			if (string.Equals (app.Extension, ".apk", StringComparison.InvariantCultureIgnoreCase)) 
 			{
-				var dad = new DefaultAndroidFactory ();
+				var factory = new DefaultAndroidFactory ();
 				var logger = new LoggerFacade ();
-				var processRunner = dad.BuildProcessRunner (logger);
-				var executor = dad.BuildExecutor (processRunner, logger);
+				var processRunner = factory.BuildProcessRunner (logger);
+				var executor = factory.BuildExecutor (processRunner, logger);
 
-			    var inputFactoryApk = new ApkFile (appTest.FullName, executor);
+			    var apk = new ApkFile (app.FullName, executor);
                 // Runs before either signing path, so an apk rejected here produces no signing
                 // artifacts.
-                inputFactoryApk.EnsureNoSharedRuntime();
+                apk.EnsureNoSharedRuntime();
 
                 // A signing-info file takes precedence over --keystore; in this branch only the
-                // test server is built and appTest keeps pointing at the original apk.
+                // test server is built and app keeps pointing at the original apk.
                 if (!options.SigningInfoFile.IsNullOrWhiteSpace()) 
                 {
                     var signFile = new FileInfo(options.SigningInfoFile);
@@ -193,15 +193,15 @@ namespace Xamarin.UITest.ConsoleApp
                         throw new ConsoleException (ExitCode.SignInfoFileNotFound, string.Format ("Signing info file doesn't exist: {0}", options.SigningInfoFile));
                     }
 
-                    var storignArtifactFolder = new ArtifactFolder(logger, signFile, appTest);
+                    var artifactFolder = new ArtifactFolder(logger, signFile, app);
                     var testServerFactoryWithSi = new AndroidTestServerFactory(logger, executor);
-                    var testServerApk = testServerFactoryWithSi.BuildTestServerWithSi(inputFactoryApk, signFile, storignArtifactFolder);
+                    var testServerApk = testServerFactoryWithSi.BuildTestServerWithSi(apk, signFile, artifactFolder);
 
                     // The callback receives the artifact path and moves the built test server
                     // there; the path CreateArtifact returns is what gets uploaded.
-                    var testServerApkPath = storignArtifactFolder.CreateArtifact ("AndroidTestServer.apk", x => 
+                    var testServerApkPath = artifactFolder.CreateArtifact ("AndroidTestServer.apk", x => 
                         {
-                            System.IO.File.Move (testServerApk.ApkPath, x);
+                            File.Move (testServerApk.ApkPath, x);
                         });
 
                     files.Add(new FileInfo(testServerApkPath));            
@@ -220,13 +220,13 @@ namespace Xamarin.UITest.ConsoleApp
 						    throw new ConsoleException (ExitCode.KeyStoreNotFound, string.Format ("Keystore does not exist: {0}", options.KeyStoreFile));
 					    }
 
-					    targetFolder = new ArtifactFolder (_logger, keyStoreFile, appTest, options.KeyAlias);
+					    targetFolder = new ArtifactFolder (_logger, keyStoreFile, app, options.KeyAlias);
 
 					    keyStore = new KeyStore (executor, keyStoreFile, options.KeyAlias, options.StorePass, options.KeyPass);
 				    } 
                     else 
 				    {
-					    targetFolder = new ArtifactFolder (logger, appTest);
+					    targetFolder = new ArtifactFolder (logger, app);
 
 					    // The development keystore uses the alias androiddebugkey with both
 					    // passwords set to android, and the KeyStore below is built with the same
@@ -240,30 +240,30 @@ namespace Xamarin.UITest.ConsoleApp
 					    keyStore = new KeyStore (executor, new FileInfo(keyStorePath), "androiddebugkey", "android", "android");
 				    }
 
-				    var resignedApkFile = keyStore.ResignApk (targetFolder, appTest.FullName);
+				    var resignedApkFile = keyStore.ResignApk (targetFolder, app.FullName);
 
                     var resignedApkPath = targetFolder.CreateArtifact
                     (
                         string.Format
                         (
                             "{0}_resigned.apk",
-                            Path.GetFileNameWithoutExtension(appTest.FullName)
+                            Path.GetFileNameWithoutExtension(app.FullName)
                         ),
                         x => 
                         {
-                            System.IO.File.Move (resignedApkFile.ApkPath, x);
+                            File.Move (resignedApkFile.ApkPath, x);
                         }
                     );
 
-                    // From here on appTest is the re-signed copy, so hashing, the app_file form
+                    // From here on app is the re-signed copy, so hashing, the app_file form
                     // field and app_filename all refer to it instead of the input apk.
-                    appTest = new FileInfo(resignedApkPath);
+                    app = new FileInfo(resignedApkPath);
 
 				    var testServerFactory = new AndroidTestServerFactory (logger, executor);
 
 				    // The test server is built from the re-signed apk with the same keystore, so
 				    // both packages carry the same signature.
-				    var testServerApk = testServerFactory.BuildTestServer (new ApkFile (appTest.FullName, executor), keyStore, targetFolder);
+				    var testServerApk = testServerFactory.BuildTestServer (new ApkFile (app.FullName, executor), keyStore, targetFolder);
 
 				    var testServerApkPath = targetFolder.CreateArtifact ("AndroidTestServer.apk", x => 
 				    {
@@ -280,7 +280,7 @@ namespace Xamarin.UITest.ConsoleApp
 			var testParameters = new Dictionary<string, object> ();
 			// Stays null unless --dsym is given; later steps drop it from hashing and leave the
 			// dsym fields out of the form.
-			FileInfo dSymZip = null;
+			FileInfo dSymFile = null;
 
 			if (!options.DSymFilePath.IsNullOrWhiteSpace ()) {
 				// Validate the directory
@@ -305,9 +305,9 @@ namespace Xamarin.UITest.ConsoleApp
 					throw new ConsoleException (ExitCode.dSymContainsMorethanOneDwarf, string.Format ("dSYM contains more than one file in Contents/Resources/DWARF:\n{0}", string.Join (Environment.NewLine, dwarfFiles)));
 				}
 
-				// dSymZip holds that single DWARF file, which is later hashed and sent as
+				// dSymFile holds that single DWARF file, which is later hashed and sent as
 				// dsym_file.
-				dSymZip = new FileInfo(dwarfFiles.Single());
+				dSymFile = new FileInfo(dwarfFiles.Single());
 
 				testParameters.Add("crash_reporting", "true");
 			}
@@ -393,12 +393,12 @@ namespace Xamarin.UITest.ConsoleApp
 			var hashHelper = new HashHelper();
 
 			// Get the hash for the provided files
-			var filesToHash = files.Concat(new[] { appTest, dSymZip }).Where(x => x != null).ToArray ();
+			var filesToHash = files.Concat(new[] { app, dSymFile }).Where(x => x != null).ToArray ();
 			var fileHashes = filesToHash.ToDictionary (x => x.FullName, x => hashHelper.GetSha256Hash (x).ToLowerInvariant ());
 
 			// Determine which hashes we already have
 			_logger.Info ("Negotiating file upload to Xamarin Test Cloud.");
-			var uploadNegotiation = _submitShared.NegotiateFileHashes (appTest, files, dSymZip, client, hashHelper, fileHashes);
+			var uploadNegotiation = _submitShared.NegotiateFileHashes (app, files, dSymFile, client, hashHelper, fileHashes);
 
 			// Any status of 400 or above ends the command before upload.
 			if (uploadNegotiation.StatusCode >= (int)HttpStatusCode.BadRequest) 
@@ -412,7 +412,7 @@ namespace Xamarin.UITest.ConsoleApp
 
 			// The negotiation reply is read as a map of strings to booleans and passed, together
 			// with the hashes, to FormFileOrHash and FilterFiles when the form is built.
-			var upload = JsonConvert.DeserializeObject<Dictionary<string, bool>> (uploadNegotiation.Contents);
+			var existingFiles = JsonConvert.DeserializeObject<Dictionary<string, bool>> (uploadNegotiation.Contents);
 
 			var formFileFiles = files.Select (x => new FormFile (x, "application/octet-stream")).ToArray ();
 			// The paths field lists the name of every file, including any the FilterFiles call
@@ -422,9 +422,9 @@ namespace Xamarin.UITest.ConsoleApp
 				{ "app", options.AppName },
 				{ "mono", "true" },
 				{ "app_explorer", "false" },
-				{ "app_file", _submitShared.FormFileOrHash(new FormFile(appTest, "application/octet-stream"), upload, fileHashes) },
-				{ "app_filename", appTest.Name },
-				{ "files", _submitShared.FilterFiles (formFileFiles, upload, fileHashes) },
+				{ "app_file", _submitShared.FormFileOrHash(new FormFile(app, "application/octet-stream"), existingFiles, fileHashes) },
+				{ "app_filename", app.Name },
+				{ "files", _submitShared.FilterFiles (formFileFiles, existingFiles, fileHashes) },
 				{ "paths", files.Select(x => x.Name).ToArray() },
 				{ "test_parameters", testParameters },
 				{ "locale", options.Locale },
@@ -432,10 +432,10 @@ namespace Xamarin.UITest.ConsoleApp
 				{ "possible_chunks", possibleChunks }
 			};
 
-			if (dSymZip != null) 
+			if (dSymFile != null) 
 			{
-				form.Add ("dsym_file", _submitShared.FormFileOrHash (new FormFile (dSymZip, "application/octet-stream"), upload, fileHashes));
-				form.Add ("dsym_filename", dSymZip.Name);
+				form.Add ("dsym_file", _submitShared.FormFileOrHash (new FormFile (dSymFile, "application/octet-stream"), existingFiles, fileHashes));
+				form.Add ("dsym_filename", dSymFile.Name);
 			}
 
 			if (options.Debug) {
@@ -567,8 +567,8 @@ namespace Xamarin.UITest.ConsoleApp
 							throw new ConsoleException (ExitCode.NUnitReportNotReturned, "NUnit report was never returned from server.");
 						}
 
-						_logger.Info(string.Format("Status: {0}", "Waiting for test results"));
-						_submitShared.TeamCityWrite("Waiting for test results", TeamCityMessageType.Message);
+						_logger.Info(string.Format("Status: {0}", SubmitShared.StatusType.Waiting));
+						_submitShared.TeamCityWrite(SubmitShared.StatusType.Waiting, TeamCityMessageType.Message);
 						noReportCount--;
 						complete = false;
 					} 
@@ -634,7 +634,7 @@ namespace Xamarin.UITest.ConsoleApp
 
 				// A 502 reply reaches RetryWebRequest as a WebException instead of a result; other
 				// codes are returned, and the caller treats 400 or above as a failure.
-				if (statusResult.StatusCode == 502)
+				if (statusResult.StatusCode == (int)HttpStatusCode.BadGateway)
 				{
 					throw new WebException ("Bad gateway");
 				}

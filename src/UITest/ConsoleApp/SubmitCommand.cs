@@ -173,10 +173,10 @@ namespace Xamarin.UITest.ConsoleApp
 			// Counts the DLLs that could hold tests. For example, a directory holding only
 			// nunit.framework.dll and Xamarin.UITest.dll gives 0, which sends the check to the
 			// app's flagged assemblies.
-			var potentialTestAsemblyCount =
+			var potentialTestAssemblyCount =
 				dlls.Count(x => !_submitShared.IsNUnitFrameworkDll(x) && !_submitShared.IsXamarinUITestDll(x));
 
-			if (potentialTestAsemblyCount < 1)
+			if (potentialTestAssemblyCount < 1)
 			{
 				if (!testAppDlls.Any(x => x.Item2 && !_submitShared.IsNUnitFrameworkDll(x.Item1) && !_submitShared.IsXamarinUITestDll(x.Item1)))
 				{
@@ -188,9 +188,9 @@ namespace Xamarin.UITest.ConsoleApp
 			// other packages go straight to the shared steps below.
 			if (app.Extension == ".apk")
 			{
-				var factory = new Xamarin.UITest.Shared.Android.DefaultAndroidFactory();
+				var factory = new DefaultAndroidFactory();
 
-				var logger = new Xamarin.UITest.Shared.Logging.LoggerFacade();
+				var logger = new LoggerFacade();
 
 				var procRunner = factory.BuildProcessRunner(logger);
 
@@ -207,18 +207,18 @@ namespace Xamarin.UITest.ConsoleApp
 				// is signed with the same keystore.
 				if (!options.SigningInfoFile.IsNullOrWhiteSpace())
 				{
-					var controlFile = new FileInfo(options.SigningInfoFile);
+					var signingInfoFile = new FileInfo(options.SigningInfoFile);
 
-					if (!controlFile.Exists)
+					if (!signingInfoFile.Exists)
 					{
 						throw new ConsoleException(ExitCode.SignInfoFileNotFound, string.Format("Signing info file doesn't exist: {0}", options.SigningInfoFile));
 					}
 
-					var artifactFolder = new ArtifactFolder(logger, controlFile, app);
+					var artifactFolder = new ArtifactFolder(logger, signingInfoFile, app);
 
-					var apkBase64Generator = new AndroidTestServerFactory(logger, executor);
+					var testServerFactory = new AndroidTestServerFactory(logger, executor);
 
-					var testServerApk = apkBase64Generator.BuildTestServerWithSi(apk, controlFile, artifactFolder);
+					var testServerApk = testServerFactory.BuildTestServerWithSi(apk, signingInfoFile, artifactFolder);
 
 					// The built test server is moved into the artifact folder under a fixed name
 					// and uploaded alongside the DLLs.
@@ -274,11 +274,11 @@ namespace Xamarin.UITest.ConsoleApp
 					app = new FileInfo(resignedApkFilePath);
 
 
-					var apkBase64Generator = new AndroidTestServerFactory(logger, executor);
+					var testServerFactory = new AndroidTestServerFactory(logger, executor);
 
 					// The test server is built from the re-signed apk with the same keystore, so
 					// both packages carry one signature.
-					var testServerApk = apkBase64Generator.BuildTestServer(
+					var testServerApk = testServerFactory.BuildTestServer(
 						new ApkFile(app.FullName, executor),
 						keyStore, artifactFolder);
 
@@ -340,10 +340,10 @@ namespace Xamarin.UITest.ConsoleApp
 					// out.
 					string[] testSources = dlls.Where(x => x.Extension == ".dll").Select(x => x.FullName).ToArray();
 
-					ITestChunker testMethodChunker = new TestMethodChunker();
+					ITestChunker testChunker = new TestMethodChunker();
 					if (options.FixtureChunk)
 					{
-						testMethodChunker = new FixtureChunker();
+						testChunker = new FixtureChunker();
 					}
 
 					var testFinder = new TestFinder(assemblyDir);
@@ -351,7 +351,7 @@ namespace Xamarin.UITest.ConsoleApp
 						.SelectMany(testFinder.GetTests)
 						.ToArray();
 
-					var chunks = testMethodChunker.GetChunks(testGroup);
+					var chunks = testChunker.GetChunks(testGroup);
 					var chunkTargets = chunks.Select(x => x.TestTarget).ToArray();
 
 					// The chunk targets go under their own key, separate from the grouped test
@@ -460,12 +460,10 @@ namespace Xamarin.UITest.ConsoleApp
 			// Any status of 400 or above is treated as a failed negotiation and stops the command
 			// before the upload.
 			HttpResult negotiateResult = _submitShared.NegotiateFileHashes (app, dlls, dSymFile, httpClient, hashHelper, files);
-			if (negotiateResult.StatusCode >= 400)
+			if (negotiateResult.StatusCode >= (int)HttpStatusCode.BadRequest)
 			{
 				throw new ConsoleException(ExitCode.UploadNegotiationFailed, string.Format("Upload negotiation failed. Response: {0}\n", negotiateResult));
 			}
-
-			var formBoundary = "---------------------------" + DateTime.Now.Ticks.ToString("x");
 
 			_logger.Info(string.Format("Posting to {0}\n", endpointUri.Combine("upload2", appendFinalSlash: false)));
 
@@ -540,7 +538,7 @@ namespace Xamarin.UITest.ConsoleApp
 			// check, so a failed upload still gets a matching finish message.
 			_submitShared.TeamCityWrite("Uploading tests to Xamarin Test Cloud", TeamCityMessageType.Finish);
 
-			if (result.StatusCode >= 400)
+			if (result.StatusCode >= (int)HttpStatusCode.BadRequest)
 			{
 				throw new ConsoleException(ExitCode.UploadFailed, string.Format("Upload failed. Response:\n{0}", result));
 			}
@@ -570,7 +568,7 @@ namespace Xamarin.UITest.ConsoleApp
 			{
 				var statusResult = GetTestRunStatus(httpClient, uploadResponseJson, options.ApiKey, options.User);
 
-				if (statusResult.StatusCode >= 400)
+				if (statusResult.StatusCode >= (int)HttpStatusCode.BadRequest)
 				{
 					throw new ConsoleException(ExitCode.JobStatusRetrivalFailed,
 						string.Format("Getting job status failed.\n{0}", statusResult.Contents));
@@ -705,7 +703,7 @@ namespace Xamarin.UITest.ConsoleApp
 
 				// A 502 is raised as a WebException rather than returned, so it goes through
 				// RetryWebRequest's exception handling instead of the caller's status check.
-				if (result.StatusCode == 502)
+				if (result.StatusCode == (int)HttpStatusCode.BadGateway)
 					throw new WebException("Bad gateway");
 
 				return result;
