@@ -60,7 +60,7 @@ namespace Xamarin.UITest.ConsoleApp
             var keystoreFile = new FileInfo(options.KeyStoreFile);
             var apkFile = new FileInfo(options.Apk);
             var artifactFolder = new ArtifactFolder(_logger, apkFile, keystoreFile, options.KeyAlias);
-            var keyStore = new KeyStore(executor, keystoreFile, options.KeyAlias, options.StorePass, options.Keypass);
+            var keyStore = new KeyStore(executor, keystoreFile, options.KeyAlias, options.StorePass, options.KeyPass);
             var testServerFactory = new AndroidTestServerFactory(_logger, executor);
             var inputApk = new ApkFile(options.Apk, executor);
 

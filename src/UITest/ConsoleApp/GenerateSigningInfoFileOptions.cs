@@ -41,7 +41,7 @@ namespace Xamarin.UITest.ConsoleApp
         public string Dir { get; set; }
 
         ///<summary> Gets or sets the password of key used for resign app</summary>
-        public string Keypass { get; set; }
+        public string KeyPass { get; set; }
 
         ///<summary>
         /// constracts a new instance of <see cref="GenerateSigningInfoFileOptions"/> class
@@ -77,7 +77,7 @@ namespace Xamarin.UITest.ConsoleApp
             KeyStoreFile = args[1];
             StorePass = args[2];
             KeyAlias = args[3];
-            Keypass = args[4];
+            KeyPass = args[4];
 
             // Without --dir, the output directory is the one containing the APK, resolved to a
             // full path.
