@@ -291,7 +291,7 @@ namespace Xamarin.UITest.ConsoleApp
             return Tuple.Create(value, args);
         }
 
-        ///<summary>  判断文件是否是APK</summary>
+        ///<summary>  Checks whether the app file is an APK.</summary>
         bool IsApk()
         {
             // The extension is compared case-insensitively, so 'App.APK' counts; a path with no

@@ -18,14 +18,14 @@ using Xamarin.UITest.Shared.Logging;
 
 namespace Xamarin.UITest.ConsoleApp
 {
-    /// <summary> Представляет класс для работы с входной точкой exe и действиями.</summary>
+    /// <summary> Represents the entry point of the exe and its commands.</summary>
     [SuppressMessage("Microsoft.Maintainability", "CA1506: Avoid excessive class coupling.")]
     public static class Program
     {
-        /// <summary> 缓存外部命令到内部命令对象的转换映射. </summary>
+        /// <summary> Maps each command name to its command object. </summary>
         static readonly Dictionary<string, ICommand> Commands;
 
-        ///<summary> 初始化 <see cref="Program"/> class. 构造静态程序上下文</summary>
+        ///<summary> Initializes the <see cref="Program"/> class: registers the commands.</summary>
         static Program()
         {
             Commands = new Dictionary<string, ICommand>();
@@ -46,8 +46,8 @@ namespace Xamarin.UITest.ConsoleApp
             Commands = commands.ToDictionary(c => c.CommandName, c => c);
         }
 
-        ///<summary>应用程序执行命令的入口</summary>
-        ///<param name="args">给定的命令</param>
+        ///<summary>The entry point: runs the command given on the command line.</summary>
+        ///<param name="args">The command and its arguments.</param>
         public static void Main(string[] args)
         {
             // The name is checked before indexing because Commands[args[0]] would throw for an
@@ -102,7 +102,7 @@ namespace Xamarin.UITest.ConsoleApp
             }
         }
 
-        /// <summary>以错误提示方式输出内容</summary>
+        /// <summary>Writes the text as an error.</summary>
         ///<param name="error">The error.</param>
         static void OutputAsError(string error)
         {
@@ -112,7 +112,7 @@ namespace Xamarin.UITest.ConsoleApp
             Console.ResetColor();
         }
 
-        /// <summary> 检查一个命令是否已经注册存在.</summary>
+        /// <summary> Checks whether a command is registered.</summary>
         ///<param name="commandName">  Name of the command.</param>
         /// <returns> <c>true</c> if <paramref name="commandName" /> is a known command <c>false</c> otherwise.</returns>
         static bool IsCommand(string commandName)
@@ -145,9 +145,7 @@ namespace Xamarin.UITest.ConsoleApp
             // Only the file name of the running assembly is used, so messages show the
             // executable's name rather than its full path.
             string applicationLocation = Assembly.GetExecutingAssembly().Location;
-            string applicationName = Path.GetFileName(applicationLocation);
-
-            return applicationName;
+            return Path.GetFileName(applicationLocation);
         }
 
         /// <summary><para> Represents the help command options.</para></summary> 

@@ -19,9 +19,7 @@ namespace Xamarin.UITest.iOS
         public bool IsSimulator()
         {
             // Both null yields false; either one set yields true, whatever the other holds.
-            var result = _appConfiguration.AppBundleDirectory != null || _appConfiguration.AppBundleZip != null;
-
-            return result;
+            return _appConfiguration.AppBundleDirectory != null || _appConfiguration.AppBundleZip != null;
         }
     }
 }
