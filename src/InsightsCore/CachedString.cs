@@ -44,7 +44,7 @@ namespace Xamarin.InsightsCore
 					Device.PlatformServices.LogWarning ("Unexpected exception when reading disk image (" + id + "): " + e.Message);
 					hash = "";
 					cache = "";
-					Device.platformServices.DeleteFile (id);
+					Device.PlatformServices.DeleteFile (id);
 				}
 			}
 

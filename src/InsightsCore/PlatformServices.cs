@@ -351,16 +351,16 @@ namespace Xamarin.InsightsCore
 
 		public AppState GetAppStateBlocking ()
 		{
-			long h = 0;
+			long memoryUse = 0;
 			try {
 				// Working set of this process, not of the whole machine.
-				h = System.Diagnostics.Process.GetCurrentProcess ().WorkingSet64;
+				memoryUse = System.Diagnostics.Process.GetCurrentProcess ().WorkingSet64;
 			} catch (Exception) {
 			}
 			
 			return new AppState {
 				Backgrounded = false,
-					MemoryUse = h,
+					MemoryUse = memoryUse,
 					Orientation = "unknown"
 			};
 		}
